@@ -25,13 +25,6 @@ namespace Example
                 item.Click += (sender, e) => Application.Exit();
             }
 
-            menu.Closed += (sender, e) =>
-            {
-                if (e.CloseReason != ToolStripDropDownCloseReason.ItemClicked)
-                {
-                    Application.Exit();
-                }
-            };
             menu.Show(new Point(100, 100));
             Application.Run();
         }
