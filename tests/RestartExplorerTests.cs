@@ -70,6 +70,18 @@ namespace Tests
             WaitForExplorers(0);
         }
 
+        /// <summary>Another user's explorer, listed first, can't be ended by this user, whose own still is.</summary>
+        [Fact]
+        public void CloseGoesOnPastAnotherUsersExplorer()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "RestartExplorerTests");
+            var nobody = "setpriv --reuid=nobody --regid=nogroup --clear-groups ";
+            Process.Start("bash", $"-c \"mkdir -p {dir}; cp {StandIns}/explorer.exe {Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RestartExplorer.exe")} {dir}; exec -a explorer.exe {dir}/explorer.exe & {nobody}{dir}/explorer.exe &\"").WaitForExit();
+            WaitForExplorers(2);
+            Process.Start("bash", $"-c \"{nobody}mono {dir}/RestartExplorer.exe close\"").WaitForExit();
+            WaitForExplorers(1);
+        }
+
         [Fact]
         public void OtherArgumentsChangeNothing()
         {

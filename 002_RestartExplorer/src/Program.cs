@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace RestartExplorer
@@ -39,7 +40,14 @@ namespace RestartExplorer
                 {
                     foreach (var item in exes)
                     {
-                        item.Kill();
+                        try
+                        {
+                            item.Kill();
+                        }
+                        catch (Win32Exception)
+                        {
+                            // Another user's shell can't be ended; the others still are.
+                        }
                     }
                 }
                 else if (args[0].ToLower() == "start")
