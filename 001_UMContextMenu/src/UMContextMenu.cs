@@ -63,7 +63,7 @@ namespace UMContextMenu
             {
                 string fileName = System.IO.Path.GetFileNameWithoutExtension(globalSelectedItem);
                 // Only the name is compared, and case-sensitively: "Input.dat" hides the menu.
-                return (fileName.CompareTo(@"input") == 0) ? true : false;
+                return fileName.CompareTo(@"input") == 0;
             }
         }
 
@@ -144,7 +144,7 @@ namespace UMContextMenu
                         globalSimulPath = asmPath + @"bin\" + simulPath;
 
                         // Both executables must exist, even though each handler launches only one.
-                        return (System.IO.File.Exists(globalInputPath) && System.IO.File.Exists(globalSimulPath)) ? true : false;
+                        return System.IO.File.Exists(globalInputPath) && System.IO.File.Exists(globalSimulPath);
                     }
                 }
             }
